@@ -91,9 +91,13 @@ namespace CarrotHost
         {
             TimeSpan end = Now + time;
             RunMainThreadActions();
-            while (timers.Count > 0 && timers.Min(timer => timer.Due) <= end)
+            while (timers.Count > 0)
             {
                 var timer = timers.OrderBy(t => t.Due).First();
+                if (timer.Due > end)
+                {
+                    break;
+                }
                 timers.Remove(timer);
                 Now = timer.Due;
                 if (timer.Callback())
