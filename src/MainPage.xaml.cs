@@ -334,10 +334,11 @@ namespace CarrotGame
             if (await DisplayAlert("Gewonnen!", "Herzlichen Glückwunsch, du hast gewonnen! Möchtest du weiterspielen oder neu starten?", "Neustart", "Weiter"))
             {
                 // Clearing the saved store and then calling Setup puts every key back to its
-                // default. The plot images on screen are reset from those defaults too.
+                // default before the save, so the grow timer and taps meanwhile find them. The plot
+                // images on screen are reset from those defaults too.
                 Application.Current.Properties.Clear();
-                await Application.Current.SavePropertiesAsync();
                 Setup();
+                await Application.Current.SavePropertiesAsync();
             }
             else
             {

@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Threading.Tasks;
 using CarrotHost;
 using Xamarin.Forms;
+using Xamarin.Forms.Internals;
 using Xunit;
 
 // Xamarin.Forms keeps its platform, its services and the current app in static state.
@@ -215,6 +218,28 @@ namespace CarrotGame.Tests
         }
 
         [Fact]
+        public void NeustartResetsTheGameBeforeItsSaveIsWritten()
+        {
+            Start(("Money", "1000000005"), ("SpecialUp", "1000000000"), ("UpgradeState", 6), ("field1", "carrot3.png"));
+            var save = new PendingSave();
+            DependencyService.RegisterSingleton<IDeserializer>(save);
+
+            try
+            {
+                Type("upgrade3", "Neustart");
+                host.Advance(TimeSpan.FromSeconds(3));
+                Type("sell");
+            }
+            finally
+            {
+                save.Written.SetResult(true);
+            }
+
+            Assert.Equal(new[] { "0", "4", "25", "70", "13" }, Labels());
+            Assert.Equal("carrot0.png", Image("field1"));
+        }
+
+        [Fact]
         public void WinningAndChoosingWeiterMakesTheWinFree()
         {
             Start(("Money", "1000000005"), ("SpecialUp", "1000000000"), ("UpgradeState", 6));
@@ -271,6 +296,16 @@ namespace CarrotGame.Tests
             Assert.Equal(new[] { "reward_time.png", "carrot_up.png", "reward_time.png", "carrot_up.png", "reward_time.png", "win.png" }, images);
             Assert.Equal("1000000000", Label("labelUpgrade3"));
             Assert.Equal(new object[] { 6, 15, "5" }, Saved("UpgradeState", "RewardCooldown", "Amount"));
+        }
+
+        //A save that is still being written until the test finishes it, as a phone's storage can be
+        private class PendingSave : IDeserializer
+        {
+            public readonly TaskCompletionSource<bool> Written = new TaskCompletionSource<bool>();
+
+            public Task<IDictionary<string, object>> DeserializePropertiesAsync() => throw new NotSupportedException();
+
+            public Task SerializePropertiesAsync(IDictionary<string, object> properties) => Written.Task;
         }
     }
 }
