@@ -268,58 +268,58 @@ namespace CarrotGame
         private bool GrowAndSave()
         {
             //Grow
-            int List_current_number = (int)char.GetNumericValue((field1.Source as FileImageSource).File.Split('.')[0][(field1.Source as FileImageSource).File.Split('.')[0].Length - 1]);
-            if (List_current_number > 1 && List_current_number < 5)
+            int current_number = (int)char.GetNumericValue((field1.Source as FileImageSource).File.Split('.')[0][(field1.Source as FileImageSource).File.Split('.')[0].Length - 1]);
+            if (current_number > 1 && current_number < 5)
             {
-                Application.Current.Properties[field1.ClassId] = (field1.Source as FileImageSource).File = "carrot" + (List_current_number + 1) + ".png";
+                Application.Current.Properties[field1.ClassId] = (field1.Source as FileImageSource).File = "carrot" + (current_number + 1) + ".png";
             }
 
-            List_current_number = (int)char.GetNumericValue((field2.Source as FileImageSource).File.Split('.')[0][(field2.Source as FileImageSource).File.Split('.')[0].Length - 1]);
-            if (List_current_number > 1 && List_current_number < 5)
+            current_number = (int)char.GetNumericValue((field2.Source as FileImageSource).File.Split('.')[0][(field2.Source as FileImageSource).File.Split('.')[0].Length - 1]);
+            if (current_number > 1 && current_number < 5)
             {
-                Application.Current.Properties[field2.ClassId] = (field2.Source as FileImageSource).File = "carrot" + (List_current_number + 1) + ".png";
+                Application.Current.Properties[field2.ClassId] = (field2.Source as FileImageSource).File = "carrot" + (current_number + 1) + ".png";
             }
 
-            List_current_number = (int)char.GetNumericValue((field3.Source as FileImageSource).File.Split('.')[0][(field3.Source as FileImageSource).File.Split('.')[0].Length - 1]);
-            if (List_current_number > 1 && List_current_number < 5)
+            current_number = (int)char.GetNumericValue((field3.Source as FileImageSource).File.Split('.')[0][(field3.Source as FileImageSource).File.Split('.')[0].Length - 1]);
+            if (current_number > 1 && current_number < 5)
             {
-                Application.Current.Properties[field3.ClassId] = (field3.Source as FileImageSource).File = "carrot" + (List_current_number + 1) + ".png";
+                Application.Current.Properties[field3.ClassId] = (field3.Source as FileImageSource).File = "carrot" + (current_number + 1) + ".png";
             }
 
-            List_current_number = (int)char.GetNumericValue((field4.Source as FileImageSource).File.Split('.')[0][(field4.Source as FileImageSource).File.Split('.')[0].Length - 1]);
-            if (List_current_number > 1 && List_current_number < 5)
+            current_number = (int)char.GetNumericValue((field4.Source as FileImageSource).File.Split('.')[0][(field4.Source as FileImageSource).File.Split('.')[0].Length - 1]);
+            if (current_number > 1 && current_number < 5)
             {
-                Application.Current.Properties[field4.ClassId] = (field4.Source as FileImageSource).File = "carrot" + (List_current_number + 1) + ".png";
+                Application.Current.Properties[field4.ClassId] = (field4.Source as FileImageSource).File = "carrot" + (current_number + 1) + ".png";
             }
 
-            List_current_number = (int)char.GetNumericValue((field5.Source as FileImageSource).File.Split('.')[0][(field5.Source as FileImageSource).File.Split('.')[0].Length - 1]);
-            if (List_current_number > 1 && List_current_number < 5)
+            current_number = (int)char.GetNumericValue((field5.Source as FileImageSource).File.Split('.')[0][(field5.Source as FileImageSource).File.Split('.')[0].Length - 1]);
+            if (current_number > 1 && current_number < 5)
             {
-                Application.Current.Properties[field5.ClassId] = (field5.Source as FileImageSource).File = "carrot" + (List_current_number + 1) + ".png";
+                Application.Current.Properties[field5.ClassId] = (field5.Source as FileImageSource).File = "carrot" + (current_number + 1) + ".png";
             }
 
-            List_current_number = (int)char.GetNumericValue((field6.Source as FileImageSource).File.Split('.')[0][(field6.Source as FileImageSource).File.Split('.')[0].Length - 1]);
-            if (List_current_number > 1 && List_current_number < 5)
+            current_number = (int)char.GetNumericValue((field6.Source as FileImageSource).File.Split('.')[0][(field6.Source as FileImageSource).File.Split('.')[0].Length - 1]);
+            if (current_number > 1 && current_number < 5)
             {
-                Application.Current.Properties[field6.ClassId] = (field6.Source as FileImageSource).File = "carrot" + (List_current_number + 1) + ".png";
+                Application.Current.Properties[field6.ClassId] = (field6.Source as FileImageSource).File = "carrot" + (current_number + 1) + ".png";
             }
 
-            List_current_number = (int)char.GetNumericValue((field7.Source as FileImageSource).File.Split('.')[0][(field7.Source as FileImageSource).File.Split('.')[0].Length - 1]);
-            if (List_current_number > 1 && List_current_number < 5)
+            current_number = (int)char.GetNumericValue((field7.Source as FileImageSource).File.Split('.')[0][(field7.Source as FileImageSource).File.Split('.')[0].Length - 1]);
+            if (current_number > 1 && current_number < 5)
             {
-                Application.Current.Properties[field7.ClassId] = (field7.Source as FileImageSource).File = "carrot" + (List_current_number + 1) + ".png";
+                Application.Current.Properties[field7.ClassId] = (field7.Source as FileImageSource).File = "carrot" + (current_number + 1) + ".png";
             }
 
-            List_current_number = (int)char.GetNumericValue((field8.Source as FileImageSource).File.Split('.')[0][(field8.Source as FileImageSource).File.Split('.')[0].Length - 1]);
-            if (List_current_number > 1 && List_current_number < 5)
+            current_number = (int)char.GetNumericValue((field8.Source as FileImageSource).File.Split('.')[0][(field8.Source as FileImageSource).File.Split('.')[0].Length - 1]);
+            if (current_number > 1 && current_number < 5)
             {
-                Application.Current.Properties[field8.ClassId] = (field8.Source as FileImageSource).File = "carrot" + (List_current_number + 1) + ".png";
+                Application.Current.Properties[field8.ClassId] = (field8.Source as FileImageSource).File = "carrot" + (current_number + 1) + ".png";
             }
 
-            List_current_number = (int)char.GetNumericValue((field9.Source as FileImageSource).File.Split('.')[0][(field9.Source as FileImageSource).File.Split('.')[0].Length - 1]);
-            if (List_current_number > 1 && List_current_number < 5)
+            current_number = (int)char.GetNumericValue((field9.Source as FileImageSource).File.Split('.')[0][(field9.Source as FileImageSource).File.Split('.')[0].Length - 1]);
+            if (current_number > 1 && current_number < 5)
             {
-                Application.Current.Properties[field9.ClassId] = (field9.Source as FileImageSource).File = "carrot" + (List_current_number + 1) + ".png";
+                Application.Current.Properties[field9.ClassId] = (field9.Source as FileImageSource).File = "carrot" + (current_number + 1) + ".png";
             }
 
             //Save
