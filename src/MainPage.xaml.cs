@@ -365,11 +365,11 @@ namespace CarrotGame
                     //can buy
                     case 0:
                         //Check balance
-                        if (Money >= BigInteger.Parse(Math.Pow(10, (double)char.GetNumericValue(button.ClassId[button.ClassId.Length - 1]) - 1).ToString()))
+                        if (Money >= BigInteger.Parse(Math.Pow(10, char.GetNumericValue(button.ClassId[button.ClassId.Length - 1]) - 1).ToString()))
                         {
                             // Recomputes the same power of ten so the amount deducted matches the
                             // amount checked.
-                            Money -= BigInteger.Parse(Math.Pow(10, (double)char.GetNumericValue(button.ClassId[button.ClassId.Length - 1]) - 1).ToString());
+                            Money -= BigInteger.Parse(Math.Pow(10, char.GetNumericValue(button.ClassId[button.ClassId.Length - 1]) - 1).ToString());
                             current_number = 1;
                         }
                         break;
@@ -415,16 +415,16 @@ namespace CarrotGame
             {
                 Random r = new Random();
                 button.IsEnabled = false;
-                button.Opacity = (double)0.5;
+                button.Opacity = 0.5;
                 // Each opening gives either coins or carrots, 0 to 9 units times the multiplier. A
                 // result of zero is possible.
                 switch (r.Next(2))
                 {
                     case 0:
-                        Money += (BigInteger)r.Next(10) * RewardMulti;
+                        Money += r.Next(10) * RewardMulti;
                         break;
                     case 1:
-                        Carrots += (BigInteger)r.Next(10) * RewardMulti;
+                        Carrots += r.Next(10) * RewardMulti;
                         break;
                 }
                 // The timer's callback returns false, so it runs once and turns the chest back on.
