@@ -356,7 +356,7 @@ namespace CarrotGame
             // Every button's image name must end in a digit before the dot; for a field it is the
             // growth stage, so "carrot3.png" gives 3. Non-field buttons parse too, and their value
             // is simply unused.
-            Int32 current_number = (int)char.GetNumericValue(source.File.Split('.')[0][source.File.Split('.')[0].Length - 1]);
+            int current_number = (int)char.GetNumericValue(source.File.Split('.')[0][source.File.Split('.')[0].Length - 1]);
 
             if (button.ClassId.StartsWith("field"))
             {
